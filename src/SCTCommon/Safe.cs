@@ -23,14 +23,8 @@ public static class Safe
     /// <summary>Rend la reponse du corps, ou true (l'original du jeu s'execute) s'il leve.</summary>
     public static bool Prefix(string context, Func<bool> body)
     {
-        try
-        {
-            return body();
-        }
-        catch (Exception ex)
-        {
-            Log.LogError($"{context} : {ex}");
-            return true;
-        }
+        var runOriginal = true;
+        Run(context, () => runOriginal = body());
+        return runOriginal;
     }
 }
