@@ -178,7 +178,7 @@ internal static class PerkHudPatch
     /// <summary>
     /// Instance ID of the HUD the cached line belongs to; a new HUD instance needs a new line.
     /// </summary>
-    private static int _hud;
+    private static int _hudId;
 
     private static void Postfix(PlayerStatsHUD __instance) => Safe.Run($"Perk {PerkPlugin.Definition.Name.Fr} stats", () => Refresh(__instance));
 
@@ -197,7 +197,7 @@ internal static class PerkHudPatch
         // is taken.
         var show = PerkPlugin.Enabled.Value && PerkPlugin.ShowInHud.Value && value > definition.BaseValue + 0.0001f;
         var instanceId = hud.GetInstanceID();
-        if (_line == null || _hud != instanceId)
+        if (_line == null || _hudId != instanceId)
         {
             // Nothing is created while there is nothing to show.
             if (!show) return;
@@ -205,7 +205,7 @@ internal static class PerkHudPatch
             var parent = hud.statsContainer != null ? hud.statsContainer : hud.transform;
             _line = UnityEngine.Object.Instantiate(hud.playerStatPrefab, parent);
             _line.name = $"PlayerStat_SCT_{(int)definition.Type}";
-            _hud = instanceId;
+            _hudId = instanceId;
         }
 
         // The HUD icon always uses the minimum rarity, whatever rarities were taken.
