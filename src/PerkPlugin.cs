@@ -220,9 +220,9 @@ internal static class PerkRegisterPatch
 {
     private static void Postfix(TemporaryUpgradeManager __instance) => Safe.Run($"Perk {PerkPlugin.Definition.Name.Fr} ajout", () => Register(__instance));
 
-    private static void Register(TemporaryUpgradeManager __instance)
+    private static void Register(TemporaryUpgradeManager manager)
     {
-        var list = __instance._temporaryScalings;
+        var list = manager._temporaryScalings;
         for (var i = 0; i < list.Count; i++)
         {
             // Awake can run more than once, so the entry is added only if not already present.
