@@ -11,10 +11,6 @@ namespace SCTPerks.Echo;
 [BepInPlugin("sct.perk.echo", "SCT Perk - Écho", "2.0.1")]
 public class EchoPerk : PerkPlugin
 {
-    public EchoPerk()
-    {
-    }
-
     internal override PerkDefinition CreateDefinition() => new()
     {
         Type = (UpgradeType)109,
