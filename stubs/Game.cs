@@ -39,14 +39,14 @@ public class TemporaryUpgradeManager : MonoBehaviour
 
     public float CalculateTemporaryDelta(UpgradeType upgradeType, TemporaryUpgradeRarity rarity)
     {
-        var s = _temporaryScalings.Find(x => x.upgradeType == upgradeType);
-        if (s == null) return 0f;
+        var scaling = _temporaryScalings.Find(x => x.upgradeType == upgradeType);
+        if (scaling == null) return 0f;
         return rarity switch
         {
-            TemporaryUpgradeRarity.Common => s.commonDelta,
-            TemporaryUpgradeRarity.Rare => s.rareDelta,
-            TemporaryUpgradeRarity.Epic => s.epicDelta,
-            _ => s.legendaryDelta,
+            TemporaryUpgradeRarity.Common => scaling.commonDelta,
+            TemporaryUpgradeRarity.Rare => scaling.rareDelta,
+            TemporaryUpgradeRarity.Epic => scaling.epicDelta,
+            _ => scaling.legendaryDelta,
         };
     }
 
